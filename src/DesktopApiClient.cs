@@ -19,7 +19,12 @@ namespace DraneLia.Desktop;
 
 internal static class DesktopApiClient
 {
-    private const string BaseUrl = "https://hints-service.example";
+    /// <summary>
+    /// DRANELIA_API_URL points the app at another address of the service, such as a local stand-in.
+    /// </summary>
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("DRANELIA_API_URL") is { Length: > 0 } address
+        ? address.TrimEnd('/')
+        : "https://hints-service.example";
     /// <summary>
     /// One client is reused for every call, and the 45 second limit applies to each send.
     /// TrackSessionAsync adds its own shorter 12 second cancellation on top.
@@ -132,7 +137,32 @@ internal static class DesktopApiClient
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException(ReadError(await response.Content.ReadAsStringAsync(cancellationToken), (int)response.StatusCode));
 
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        return await ReadEventStreamAsync(response, onPartial, "Перевод не получен.", cancellationToken);
+    }
+
+    /// <summary>
+    /// Asks the service for a hint to the question, in the hint language, with technicalMode for a
+    /// technical interview and detailed for a fuller hint. The reply is the same event stream as
+    /// the streamed translation, and onPartial receives the whole text so far.
+    /// </summary>
+    internal static async Task<string> GenerateHintStreamingAsync(string question, string targetLanguage, bool technicalMode, bool detailed, Action<string> onPartial, CancellationToken cancellationToken = default)
+    {
+        var outputLanguage = targetLanguage is "en" or "uk" ? targetLanguage : "ru";
+        using var request = CreateAuthorizedRequest(HttpMethod.Post, "/api/hints/generate", new { question, targetLanguage = outputLanguage, technicalMode, detailed, stream = true });
+        using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) throw CreateAuthenticationException();
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException(ReadError(await response.Content.ReadAsStringAsync(cancellationToken), (int)response.StatusCode));
+        return await ReadEventStreamAsync(response, onPartial, "Подсказка не получена.", cancellationToken);
+    }
+
+    /// <summary>
+    /// Reads server-sent events whose data lines carry JSON chunks in choices[0].delta.content
+    /// form, and returns the whole text; emptyMessage is thrown when no text came.
+    /// </summary>
+    private static async Task<string> ReadEventStreamAsync(HttpResponseMessage response, Action<string> onPartial, string emptyMessage, CancellationToken cancellationToken)
+    {
+        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var reader = new StreamReader(stream);
         var translation = new StringBuilder();
         // ReadLineAsync returns null at the end of the stream, which ends the loop.
@@ -164,7 +194,7 @@ internal static class DesktopApiClient
         // Only the final text is trimmed; the partial texts are passed on untrimmed. An empty
         // result throws, so callers never get an empty translation.
         var result = translation.ToString().Trim();
-        return result.Length > 0 ? result : throw new InvalidOperationException("Перевод не получен.");
+        return result.Length > 0 ? result : throw new InvalidOperationException(emptyMessage);
     }
 
     /// <summary>

@@ -103,14 +103,14 @@ internal sealed partial class OverlayForm : Form
 
             // Corners are tested before single edges, so a point that is within 10 px of both the
             // top and the left border resizes diagonally.
-            if (top && left) { message.Result = HtTopLeft; return; }
-            if (top && right) { message.Result = HtTopRight; return; }
-            if (bottom && left) { message.Result = HtBottomLeft; return; }
-            if (bottom && right) { message.Result = HtBottomRight; return; }
-            if (left) { message.Result = HtLeft; return; }
-            if (right) { message.Result = HtRight; return; }
-            if (top) { message.Result = HtTop; return; }
-            if (bottom) { message.Result = HtBottom; return; }
+            if (top && left) { message.Result = (IntPtr)HtTopLeft; return; }
+            if (top && right) { message.Result = (IntPtr)HtTopRight; return; }
+            if (bottom && left) { message.Result = (IntPtr)HtBottomLeft; return; }
+            if (bottom && right) { message.Result = (IntPtr)HtBottomRight; return; }
+            if (left) { message.Result = (IntPtr)HtLeft; return; }
+            if (right) { message.Result = (IntPtr)HtRight; return; }
+            if (top) { message.Result = (IntPtr)HtTop; return; }
+            if (bottom) { message.Result = (IntPtr)HtBottom; return; }
         }
 
         // The low word of LParam holds the hit-test result computed above. It is mapped to a
@@ -131,7 +131,7 @@ internal sealed partial class OverlayForm : Form
                 SetCursor(LoadCursor(IntPtr.Zero, cursor));
                 // A non-zero result tells Windows that the cursor has been set, so the default
                 // handler does not reset it.
-                message.Result = 1;
+                message.Result = (IntPtr)1;
                 return;
             }
         }

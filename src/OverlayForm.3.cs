@@ -117,7 +117,7 @@ internal sealed partial class OverlayForm
     /// </summary>
     private static string NormalizeForMatch(string value)
     {
-        return string.Join(' ', Regex.Matches(value.ToLowerInvariant(), @"[\p{L}\p{N}]+")
+        return string.Join(' ', Regex.Matches(value.ToLowerInvariant(), @"[\p{L}\p{N}]+").Cast<Match>()
             .Select(match => match.Value)
             .Where(word => word.Length > 1));
     }

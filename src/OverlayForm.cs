@@ -40,6 +40,7 @@ internal sealed partial class OverlayForm : Form
         _fluxLastHintTranscript = string.Empty;
         _lastTranslationRequestQuestion = string.Empty;
         _lastTranslationRequestAt = DateTimeOffset.MinValue;
+        var layout = new LayoutControls { form = this };
 
         Text = "DraneLia";
         StartPosition = FormStartPosition.Manual;
@@ -69,7 +70,7 @@ internal sealed partial class OverlayForm : Form
         connectButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         connectButton.Location = new Point(header.Width - 208, 2);
         connectButton.Text = string.IsNullOrEmpty(DesktopApiClient.ReadToken()) ? "Войти" : "Аккаунт";
-        connectButton.Click += async (_, _) => await ToggleAccountAreaAsync(connectButton);
+        connectButton.Click += async (_, _) => await ConnectAccountAsync(connectButton);
         _accountButton = connectButton;
         var settingsButton = CreateHeaderButton("⚙", 36);
         settingsButton.BackColor = Color.FromArgb(13, 18, 30);
@@ -166,7 +167,7 @@ internal sealed partial class OverlayForm : Form
         audioButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         audioButton.Location = new Point(statusLine.Width - audioButton.Width, 16);
         audioButton.Text = Ui("Начать распознавание");
-        audioButton.Click += async (_, _) => await ToggleStandaloneCaptureAsync(audioButton);
+        audioButton.Click += async (_, _) => await ToggleStandaloneAudioAsync(audioButton);
         _captureButton = audioButton;
         SetCaptureButtonVisual(false, false);
         statusLine.Controls.Add(audioButton);
@@ -187,8 +188,8 @@ internal sealed partial class OverlayForm : Form
         body.Controls.Add(_knowledgeHeightGrip);
         _resizeGrips.Add(_knowledgeWidthGrip);
         _resizeGrips.Add(_knowledgeHeightGrip);
-        AttachSectionResizeGrip(_knowledgeWidthGrip, delta => _knowledgePanelWidth = Math.Clamp(_knowledgePanelWidth - delta, 220, 620), true);
-        AttachSectionResizeGrip(_knowledgeHeightGrip, delta => { _translationPanelHeight = Math.Clamp(_translationPanelHeight + delta, 82, 360); _layoutSections?.Invoke(); }, false);
+        AttachSectionResizeGrip(_knowledgeWidthGrip, layout.ResizeKnowledgeWidth, true);
+        AttachSectionResizeGrip(_knowledgeHeightGrip, layout.ResizeKnowledgeHeight, false);
         var questionHeading = CreateSectionLabel("ВОПРОС ИНТЕРВЬЮЕРА", Color.FromArgb(45, 208, 218)); contentPanel.Controls.Add(questionHeading);
         _questionHistoryButton = CreateHeaderButton("◷", 1);
         _questionHistoryButton.Size = new Size(48, 24);
@@ -201,11 +202,11 @@ internal sealed partial class OverlayForm : Form
         _questionResizeGrip = new Panel { Height = 6, Cursor = Cursors.SizeNS, BackColor = Color.FromArgb(31, 47, 63) };
         contentPanel.Controls.Add(_questionResizeGrip);
         _resizeGrips.Add(_questionResizeGrip);
-        AttachSectionResizeGrip(_questionResizeGrip, delta => { _questionHeight = Math.Clamp(_questionHeight + delta, 52, 280); _layoutSections?.Invoke(); }, false);
+        AttachSectionResizeGrip(_questionResizeGrip, layout.ResizeQuestionHeight, false);
         _questionWidthGrip = new Panel { Width = 6, Cursor = Cursors.SizeWE, BackColor = Color.FromArgb(31, 47, 63) };
         contentPanel.Controls.Add(_questionWidthGrip);
         _resizeGrips.Add(_questionWidthGrip);
-        AttachSectionResizeGrip(_questionWidthGrip, delta => { _knowledgePanelWidth = Math.Clamp(_knowledgePanelWidth + delta, 220, 620); _layoutSections?.Invoke(); }, true);
+        AttachSectionResizeGrip(_questionWidthGrip, layout.ResizeQuestionWidth, true);
         _translationToggle = CreateHeaderButton("Показать перевод вопроса", 1);
         _translationToggle.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
         _translationToggle.TextAlign = ContentAlignment.MiddleLeft;
@@ -227,11 +228,11 @@ internal sealed partial class OverlayForm : Form
         _translationResizeGrip = new Panel { Height = 6, Cursor = Cursors.SizeNS, BackColor = Color.FromArgb(31, 47, 63), Visible = false };
         contentPanel.Controls.Add(_translationResizeGrip);
         _resizeGrips.Add(_translationResizeGrip);
-        AttachSectionResizeGrip(_translationResizeGrip, delta => { _translationPanelHeight = Math.Clamp(_translationPanelHeight + delta, 56, 220); _layoutSections?.Invoke(); }, false);
+        AttachSectionResizeGrip(_translationResizeGrip, layout.ResizeTranslationHeight, false);
         _translationWidthGrip = new Panel { Width = 6, Cursor = Cursors.SizeWE, BackColor = Color.FromArgb(31, 47, 63), Visible = false };
         contentPanel.Controls.Add(_translationWidthGrip);
         _resizeGrips.Add(_translationWidthGrip);
-        AttachSectionResizeGrip(_translationWidthGrip, delta => { _knowledgePanelWidth = Math.Clamp(_knowledgePanelWidth + delta, 220, 620); _layoutSections?.Invoke(); }, true);
+        AttachSectionResizeGrip(_translationWidthGrip, layout.ResizeTranslationWidth, true);
 
         _answerCard = new Panel { BackColor = Color.FromArgb(17, 29, 42), Padding = new Padding(14) };
         contentPanel.Controls.Add(_answerCard);
@@ -253,19 +254,12 @@ internal sealed partial class OverlayForm : Form
         _resizeGrips.Add(_answerWidthGrip);
         AttachSectionResizeGrip(_answerWidthGrip, delta =>
         {
-            _knowledgePanelWidth = Math.Clamp(_knowledgePanelWidth - delta, 220, 620);
+            layout.ResizeAnswerWidth(delta);
             UpdateAnswerPromptVisualState();
             _layoutSections?.Invoke();
         }, true);
         _answerResizeGrip.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) _answerDragY = Cursor.Position.Y; };
-        _answerResizeGrip.MouseMove += (_, e) =>
-        {
-            if ((e.Button & MouseButtons.Left) == 0 || _answerDragY == int.MinValue) return;
-            var currentY = Cursor.Position.Y;
-            _answerCardHeight = Math.Clamp(_answerCardHeight + currentY - _answerDragY, 112, 520);
-            _answerDragY = currentY;
-            _layoutSections?.Invoke();
-        };
+        _answerResizeGrip.MouseMove += layout.OnAnswerGripMouseMove;
 
         _knowledgeButton = CreateHeaderButton("База", 112);
         _knowledgeButton.Size = new Size(104, 30);
@@ -365,7 +359,7 @@ internal sealed partial class OverlayForm : Form
             }
             SetIfChanged(contentPanel, contentLeft, 0, contentWidth, body.Height);
             SetIfChanged(translationPanel, contentWidth, 0, translationWidth, body.Height);
-            var contentGap = 6, section = 24;
+            int contentGap = 6, section = 24;
             var question = translationVisible ? Math.Min(_questionHeight, Math.Max(52, body.Height - 163)) : Math.Min(_questionHeight, Math.Max(52, body.Height - 118));
             var transMin = translationVisible ? 56 : 0;
             var adaptiveTranslationMax = translationVisible ? Math.Max(transMin, body.Height - (question + contentGap + section + 6 + 92)) : 0;
@@ -399,6 +393,11 @@ internal sealed partial class OverlayForm : Form
         _protectionStatus = new Label { Text = "◉  Проверка защиты демонстрации…", AutoSize = true, ForeColor = Color.FromArgb(243, 190, 91), Font = new Font("Segoe UI", 8.0f), Location = new Point(0, 7) }; footer.Controls.Add(_protectionStatus);
         var shortcut = new Label { Text = _hideHotkeyLabel + " · скрыть", AutoSize = true, ForeColor = Color.FromArgb(116, 131, 157), Font = new Font("Segoe UI", 8.0f), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Location = new Point(footer.Width - 154, 7) };
         _shortcutLabel = shortcut; footer.Controls.Add(shortcut);
+        (layout.root, layout.header, layout.title, layout.subtitle, layout.connectButton, layout.settingsButton, layout.hideButton, layout.closeButton) = (root, header, title, subtitle, connectButton, settingsButton, hideButton, closeButton);
+        (layout.statusLine, layout.audioButton, layout.body, layout.contentPanel, layout.questionHeading, layout.translationPanel) = (statusLine, audioButton, body, contentPanel, questionHeading, translationPanel);
+        (layout.answerHeading, layout.focusHintButton, layout.footer, layout.shortcut) = (answerHeading, focusHintButton, footer, shortcut);
+        _layoutHeaderButtons = layout.LayoutHeader;
+        _layoutSections = layout.LayoutSections;
         footer.Resize += (_, _) => { var width = footer.ClientSize.Width; if (width > 0) shortcut.Left = Math.Max(210, width - shortcut.Width - 16); };
 
         var menu = new ContextMenuStrip();

@@ -197,7 +197,7 @@ internal sealed class SystemAudioTranscriber : IDisposable
             // this test.
             if (response.Content.Headers.ContentLength is > MaxModelBytes)
                 throw new InvalidDataException("Размер модели распознавания превышает допустимый.");
-            await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
+            using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
                 await response.Content.CopyToAsync(output);
             if (new FileInfo(partial).Length < 50_000_000L)
                 throw new InvalidDataException("Скачанная модель распознавания повреждена.");
@@ -307,7 +307,7 @@ internal sealed class SystemAudioTranscriber : IDisposable
                 float value = BitConverter.ToSingle(buffer, offset);
                 // Non-finite floats are skipped and magnitudes above 1 are capped, so one bad
                 // sample cannot lift a quiet buffer over the threshold.
-                if (!float.IsFinite(value)) continue;
+                if (float.IsNaN(value) || float.IsInfinity(value)) continue;
                 value = Math.Min(1F, Math.Abs(value));
                 sum += value * value;
                 samples++;
@@ -511,7 +511,7 @@ internal sealed class SystemAudioTranscriber : IDisposable
     /// "Hello world".
     /// </summary>
     private static string Normalize(string text) =>
-        string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)).Trim();
+        string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).Trim();
 
     /// <summary>
     /// Runs StopAsync synchronously and swallows its errors; the queue is disposed only if the
