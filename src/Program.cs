@@ -46,7 +46,7 @@ internal static class Program
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             File.Copy(files[index], destination, overwrite: true);
         }
-        var executable = Path.Combine(InstallDirectory, Path.GetFileName(Application.ExecutablePath));
+        var executable = Path.Combine(InstallDirectory, Path.GetFileName(typeof(Program).Assembly.Location));
         if (installer.CreateDesktopShortcut)
         {
             installer.SetStatus("Создаю ярлык на рабочем столе…");

@@ -33,6 +33,12 @@ internal sealed class SystemAudioTranscriber : IDisposable
     /// RMS level on a 0–1 scale at or above which a capture buffer counts as speech.
     /// </summary>
     private const float SpeechRmsThreshold = 0.012F;
+    /// <summary>
+    /// Where the model is downloaded from; DRANELIA_WHISPER_MODEL_URL names another address.
+    /// </summary>
+    private static readonly string ModelUrl = Environment.GetEnvironmentVariable("DRANELIA_WHISPER_MODEL_URL") is { Length: > 0 } address
+        ? address
+        : "https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-tiny.bin?download=true";
 
     private readonly Action<object> _send;
     private readonly int _tabId;
@@ -190,7 +196,7 @@ internal sealed class SystemAudioTranscriber : IDisposable
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
             using var response = await client.GetAsync(
-                "https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-tiny.bin?download=true",
+                ModelUrl,
                 HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
             // Only a declared length is checked here; a response without Content-Length passes
