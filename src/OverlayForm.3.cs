@@ -632,8 +632,8 @@ internal sealed partial class OverlayForm
             ApplyUiLanguage(_mainRoot);
         UpdateTechnicalModeButton();
         // On a change of translation language, the current question's cached translation is
-        // cleared and the pacing timestamp is reset to MinValue, so the worker computes no pacing
-        // wait before asking again.
+        // cleared, the pacing timestamp is reset to MinValue and the last requested question is
+        // forgotten, so the worker asks again for the same text without a pacing wait.
         if (previousTranslationLanguage != _translationLanguage && _translationVisible && _question.Text.Length >= 3)
         {
             var recent = _recentQuestions.FirstOrDefault(item => string.Equals(item.Question, _question.Text, StringComparison.Ordinal));
@@ -644,6 +644,7 @@ internal sealed partial class OverlayForm
             }
             _translatedQuestion.Clear();
             _lastTranslationRequestAt = DateTimeOffset.MinValue;
+            _lastTranslationRequestQuestion = string.Empty;
             _ = LoadQuestionTranslationAsync(_question.Text);
         }
         // A different hint language makes RegenerateHintForCurrentQuestion run for the shown

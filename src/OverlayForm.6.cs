@@ -31,6 +31,7 @@ internal sealed partial class OverlayForm
         }
         _accountEmail = account.Email;
         UpdateHeaderAccountSummary(FormatBalance(account));
+        _balanceSyncTimer.Start();
 
         using var dialog = CreateModalDialog("Аккаунт", 470, 250 + account.Interviews.Count * 44);
         _accountBalanceLabel = new Label { Text = FormatBalance(account), Location = new Point(24, 86), AutoSize = true, ForeColor = Color.FromArgb(55, 215, 196) };
@@ -47,9 +48,9 @@ internal sealed partial class OverlayForm
         {
             dialog.Controls.Add(new Label
             {
-                Text = $"{interview.Company} · {interview.Position} · {FormatKnowledgeCount(interview.KnowledgeCount)}",
-                Location = new Point(24, top + 8),
-                Size = new Size(290, 20),
+                Text = $"{interview.Company} · {interview.Position}{Environment.NewLine}{FormatKnowledgeCount(interview.KnowledgeCount)}",
+                Location = new Point(24, top),
+                Size = new Size(290, 38),
                 AutoEllipsis = true,
                 ForeColor = interview.Active ? Color.White : Color.FromArgb(164, 178, 201)
             });
@@ -74,6 +75,7 @@ internal sealed partial class OverlayForm
             _accountEmail = string.Empty;
             _knowledgeCache = new List<DesktopKnowledgeItem>();
             _accountButton.Text = Ui("Войти");
+            _callStatus.Text = Ui("Готово к звонку · приложение");
             UpdateHeaderAccountSummary(string.Empty);
             return;
         }
@@ -100,6 +102,7 @@ internal sealed partial class OverlayForm
         _balanceSyncTimer.Stop();
         _accountEmail = string.Empty;
         _accountButton.Text = Ui("Войти");
+        _callStatus.Text = Ui("Готово к звонку · приложение");
         UpdateHeaderAccountSummary(string.Empty);
         ShowNoticeDialog("Нужно подключить аккаунт", message);
         await ConnectAccountAsync(_accountButton);
@@ -182,13 +185,14 @@ internal sealed partial class OverlayForm
     }
 
     /// <summary>
-    /// Shows a hint for the question: the matching knowledge answer when allowed, otherwise the
+    /// Shows the question and a hint for it: the matching knowledge answer when allowed, otherwise the
     /// service's hint in the hint language and technical mode, streamed into the answer pane. The
     /// hint is kept on the history entry. A newer request makes this one's result stale.
     /// </summary>
     private async Task GenerateStandaloneHintAsync(string question, RecentQuestion? entry, bool useKnowledge = true, bool detailed = false)
     {
         var generation = Interlocked.Increment(ref _standaloneHintGeneration);
+        SetQuestion(question);
         if (useKnowledge && FindBestKnowledgeAnswer(question) is { } match)
         {
             _answer.Text = match.Answer;
@@ -255,6 +259,13 @@ internal sealed partial class OverlayForm
     /// </summary>
     private void ShowQuestionHistory()
     {
+        var menu = CreateQuestionHistoryMenu();
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
+        menu.Show(_questionHistoryButton, new Point(0, _questionHistoryButton.Height));
+    }
+
+    private ContextMenuStrip CreateQuestionHistoryMenu()
+    {
         var menu = new ContextMenuStrip
         {
             Renderer = new ToolStripProfessionalRenderer(new HistoryMenuColors()),
@@ -272,8 +283,7 @@ internal sealed partial class OverlayForm
             };
         }
         if (menu.Items.Count == 0) menu.Items.Add(Ui("Пока нет сохранённых фраз")).Enabled = false;
-        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
-        menu.Show(_questionHistoryButton, new Point(0, _questionHistoryButton.Height));
+        return menu;
     }
 
     /// <summary>

@@ -43,6 +43,7 @@ internal sealed partial class OverlayForm
         ["Не удалось загрузить аккаунт"] = ("Could not load the account", "Не вдалося завантажити акаунт"),
         ["Не удалось загрузить базу ответов"] = ("Could not load the answer base", "Не вдалося завантажити базу відповідей"),
         ["Не удалось начать захват"] = ("Could not start capture", "Не вдалося почати захоплення"),
+        ["Не удалось подключить аккаунт"] = ("Could not connect the account", "Не вдалося підключити акаунт"),
         ["Не удалось обновить баланс"] = ("Could not update the balance", "Не вдалося оновити баланс"),
         ["Не удалось остановить захват"] = ("Could not stop capture", "Не вдалося зупинити захоплення"),
         ["Не удалось перевести вопрос"] = ("Could not translate the question", "Не вдалося перекласти питання"),
@@ -91,6 +92,7 @@ internal sealed partial class OverlayForm
         ["◉  Исключение из захвата отключено в настройках"] = ("◉  Capture exclusion is off in the settings", "◉  Виключення із захоплення вимкнено в налаштуваннях"),
         ["◉  Окно исключено из системного захвата"] = ("◉  The window is excluded from screen capture", "◉  Вікно виключено із системного захоплення"),
         ["◉  Проверка защиты демонстрации…"] = ("◉  Checking screen-share protection…", "◉  Перевірка захисту демонстрації…"),
+        ["◉  Для защиты нужен Windows 10 версии 2004 или новее"] = ("◉  Protection needs Windows 10 version 2004 or later", "◉  Для захисту потрібна Windows 10 версії 2004 або новіша"),
         ["◉  Системная защита захвата недоступна"] = ("◉  System capture protection is unavailable", "◉  Системний захист захоплення недоступний"),
     };
 

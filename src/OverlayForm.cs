@@ -215,7 +215,7 @@ internal sealed partial class OverlayForm : Form
         _translationLanguageButton = CreateLanguageButton(() => _translationLanguage, language =>
         {
             _translationLanguage = language; UpdateQuickLanguageButtons(); SaveSettings();
-            _translatedQuestion?.Clear(); _lastTranslationRequestAt = DateTimeOffset.MinValue;
+            _translatedQuestion?.Clear(); _lastTranslationRequestAt = DateTimeOffset.MinValue; _lastTranslationRequestQuestion = string.Empty;
             if (_translationVisible && _question.Text.Length >= 3) LoadQuestionTranslationAsync(_question.Text, false);
         });
         contentPanel.Controls.Add(_translationLanguageButton);
@@ -458,6 +458,8 @@ internal sealed partial class OverlayForm : Form
                 _captureTimeLabel.Visible = false;
                 LayoutStatusLineForCaptureTimer();
                 _allowClose = true;
+                // Mono's WinForms ignores Close on a disabled window.
+                Enabled = true;
                 Close();
             }
         };

@@ -520,14 +520,15 @@ internal sealed class SystemAudioTranscriber : IDisposable
         string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).Trim();
 
     /// <summary>
-    /// Runs StopAsync synchronously and swallows its errors; the queue is disposed only if the
-    /// worker has finished, since a running worker still enumerates it.
+    /// Runs StopAsync on the thread pool and waits for it, so a caller on the UI thread does not
+    /// block the continuations it waits for, and swallows its errors; the queue is disposed only if
+    /// the worker has finished, since a running worker still enumerates it.
     /// </summary>
     public void Dispose()
     {
         if (_disposed) return;
         _disposed = true;
-        try { StopAsync().GetAwaiter().GetResult(); } catch { }
+        try { Task.Run(StopAsync).GetAwaiter().GetResult(); } catch { }
         if (_worker?.IsCompleted ?? true) _segments.Dispose();
     }
 

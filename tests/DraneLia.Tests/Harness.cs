@@ -166,6 +166,7 @@ internal sealed class FakeService
         probe.Stop();
         Address = $"http://127.0.0.1:{port}";
         Environment.SetEnvironmentVariable("DRANELIA_API_URL", Address);
+        Environment.SetEnvironmentVariable("DRANELIA_WHISPER_MODEL_URL", Address + "/models/ggml-tiny.bin");
         _listener.Prefixes.Add(Address + "/");
         _listener.Start();
         _ = ServeAsync();
@@ -187,7 +188,9 @@ internal sealed class FakeService
     /// <summary>
     /// Answers with an event stream of the pieces, each after delayMs.
     /// </summary>
-    internal void Stream(string path, int delayMs, params string[] pieces) => Route(path, async (context, _) =>
+    internal void Stream(string path, int delayMs, params string[] pieces) => Route(path, (context, _) => StreamAsync(context, delayMs, pieces));
+
+    internal static async Task StreamAsync(HttpListenerContext context, int delayMs, params string[] pieces)
     {
         context.Response.ContentType = "text/event-stream";
         context.Response.SendChunked = true;
@@ -202,7 +205,7 @@ internal sealed class FakeService
         var done = Encoding.UTF8.GetBytes("data: [DONE]\n\n");
         await output.WriteAsync(done, 0, done.Length);
         context.Response.Close();
-    });
+    }
 
     internal string[] Bodies(string path)
     {
@@ -240,4 +243,91 @@ internal sealed class FakeService
             });
         }
     }
+}
+
+/// <summary>
+/// Flux's listen websocket, played by the test over a plain TCP listener (Mono's HttpListener has
+/// no websockets): once the audio received reaches audioBytes it sends the messages, and it closes
+/// on CloseStream. DRANELIA_FLUX_URL points the app at it.
+/// </summary>
+internal sealed class FakeFlux : IDisposable
+{
+    private readonly System.Net.Sockets.TcpListener _listener = new(IPAddress.Loopback, 0);
+    internal string RequestLine = "", Authorization = "";
+    internal long AudioBytes;
+    internal bool ClosedByClient;
+
+    internal FakeFlux(int audioBytes, params string[] messages)
+    {
+        _listener.Start();
+        Environment.SetEnvironmentVariable("DRANELIA_FLUX_URL", $"ws://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/v2/listen");
+        _ = Task.Run(async () =>
+        {
+            using var client = await _listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var headers = new List<string>();
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine()) headers.Add(line!);
+            RequestLine = headers[0];
+            Authorization = headers.FirstOrDefault(header => header.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase)) ?? "";
+            var key = headers.First(header => header.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase)).Substring(18).Trim();
+            using var sha = System.Security.Cryptography.SHA1.Create();
+            var accept = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            Write(stream, Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"));
+            Frame(stream, 0x81, "{\"type\":\"Connected\"}");
+            var sent = false;
+            while (true)
+            {
+                var head = Read(stream, 2);
+                long length = head[1] & 0x7F;
+                if (length == 126)
+                {
+                    var extended = Read(stream, 2);
+                    length = (extended[0] << 8) | extended[1];
+                }
+                var mask = Read(stream, 4);
+                var payload = Read(stream, (int)length);
+                for (var index = 0; index < payload.Length; index++) payload[index] ^= mask[index % 4];
+                var opcode = head[0] & 0x0F;
+                if (opcode == 2) AudioBytes += payload.Length;
+                if (opcode == 2 && !sent && AudioBytes >= audioBytes)
+                {
+                    sent = true;
+                    foreach (var message in messages) Frame(stream, 0x81, message);
+                }
+                if (opcode == 1 && Encoding.UTF8.GetString(payload).Contains("CloseStream") || opcode == 8)
+                {
+                    ClosedByClient = true;
+                    Write(stream, [0x88, 0x02, 0x03, 0xE8]);
+                    return;
+                }
+            }
+        });
+    }
+
+    private static byte[] Read(Stream stream, int count)
+    {
+        var buffer = new byte[count];
+        for (var read = 0; read < count;)
+        {
+            var got = stream.Read(buffer, read, count - read);
+            if (got == 0) throw new EndOfStreamException();
+            read += got;
+        }
+        return buffer;
+    }
+
+    private static void Write(Stream stream, byte[] bytes)
+    {
+        lock (stream) stream.Write(bytes, 0, bytes.Length);
+    }
+
+    private static void Frame(Stream stream, byte first, string text)
+    {
+        var payload = Encoding.UTF8.GetBytes(text);
+        var head = payload.Length < 126 ? new[] { first, (byte)payload.Length } : new[] { first, (byte)126, (byte)(payload.Length >> 8), (byte)payload.Length };
+        Write(stream, head.Concat(payload).ToArray());
+    }
+
+    public void Dispose() => _listener.Stop();
 }
