@@ -48,9 +48,9 @@ internal sealed partial class OverlayForm
         {
             dialog.Controls.Add(new Label
             {
-                Text = $"{interview.Company} · {interview.Position}{Environment.NewLine}{FormatKnowledgeCount(interview.KnowledgeCount)}",
-                Location = new Point(24, top),
-                Size = new Size(290, 38),
+                Text = $"{FormatKnowledgeCount(interview.KnowledgeCount)} · {interview.Company} · {interview.Position}",
+                Location = new Point(24, top + 8),
+                Size = new Size(290, 20),
                 AutoEllipsis = true,
                 ForeColor = interview.Active ? Color.White : Color.FromArgb(164, 178, 201)
             });

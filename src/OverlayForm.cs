@@ -418,7 +418,7 @@ internal sealed partial class OverlayForm : Form
             RegisterHotKey(Handle, HotKeyId, _hideHotkeyModifiers, (uint)_hideHotkeyKey);
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041, 0))
             {
-                _protectionStatus.Text = "◉  Для защиты нужен Windows 10 версии 2004 или новее";
+                _protectionStatus.Text = Ui("◉  Для защиты нужен Windows 10 версии 2004 или новее");
                 _protectionStatus.ForeColor = Color.FromArgb(243, 190, 91);
                 _captureProtectionEnabled = false;
             }

@@ -128,7 +128,7 @@ public sealed class AccountTests : TestBase
             await CallAsync(form, "ShowAccountAsync");
             await second;
             Assert.Contains("me@example.com", listed);
-            Assert.Contains($"Beta · Lead{Environment.NewLine}1 подсказок", listed);
+            Assert.Contains("1 подсказок · Beta · Lead", listed);
             Assert.Equal("Title b", knowledge);
             Assert.Null(DesktopApiClient.ReadToken());
             Assert.Equal("Войти", Get<Button>(form, "_accountButton").Text);
