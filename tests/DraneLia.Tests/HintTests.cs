@@ -91,9 +91,9 @@ public sealed class HintTests : TestBase
             var translated = Get<RichTextBox>(form, "_translatedQuestion");
             form.Accept(Transcript("Tell me"));
             await CallAsync(form, "ToggleQuestionTranslationAsync");
-            await Until(() => translated.Text == "Расскажи мне");
             var entry = History(form)[0];
-            Assert.Equal(("Расскажи мне", "ru"), (Prop(entry, "Translation"), Prop(entry, "TranslationLanguage")));
+            await Until(() => Prop(entry, "Translation") == "Расскажи мне");
+            Assert.Equal(("Расскажи мне", "ru"), (translated.Text, Prop(entry, "TranslationLanguage")));
 
             var saved = OnDialog("Настройки", dialog =>
             {
@@ -102,8 +102,8 @@ public sealed class HintTests : TestBase
             });
             Call(form, "ShowSettings");
             await saved;
-            await Until(() => translated.Text == "Tell me");
-            Assert.Equal(("Tell me", "en"), (Prop(entry, "Translation"), Prop(entry, "TranslationLanguage")));
+            await Until(() => Prop(entry, "Translation") == "Tell me");
+            Assert.Equal(("Tell me", "en"), (translated.Text, Prop(entry, "TranslationLanguage")));
             Assert.Equal(2, Service.Bodies("/api/hints/translate").Length);
         });
     }
