@@ -99,7 +99,10 @@ internal static class DesktopApiClient
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await Http.SendAsync(request, cancellationToken);
-        using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        // An error reply that is not JSON, such as a proxy's HTML page, is read as an empty object,
+        // so the status message below is shown.
+        using var json = JsonDocument.Parse(response.IsSuccessStatusCode || body.TrimStart().StartsWith("{", StringComparison.Ordinal) ? body : "{}");
         if (!response.IsSuccessStatusCode)
         {
             // Uses the server's error text if present, otherwise a message with the numeric

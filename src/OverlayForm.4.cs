@@ -73,6 +73,7 @@ internal sealed partial class OverlayForm : Form
         SaveSettings();
         _translatedQuestion?.Clear();
         _lastTranslationRequestAt = DateTimeOffset.MinValue;
+        _lastTranslationRequestQuestion = string.Empty;
         if (_translationVisible && _question.Text.Length >= 3)
         {
             LoadQuestionTranslationAsync(_question.Text, false);

@@ -328,7 +328,7 @@ internal sealed partial class OverlayForm : Form
             var translationVisible = _translationVisible;
             var translationAreaWidth = body.Width - (_knowledgePanelWidth + 8);
             var translationWidth = translationVisible ? Math.Min(translationAreaWidth, _knowledgePanelWidth + _questionHeight + 8) : 0;
-            var contentWidth = body.Width - translationWidth - (translationVisible ? 8 : 0);
+            var contentWidth = body.Width - (_knowledgePanelWidth > 0 ? _knowledgePanelWidth + 8 : 0) - translationWidth - (translationVisible ? 8 : 0);
             var questionWidth = contentWidth;
             var labelWidth = contentWidth;
             var knowledgeVisible = _knowledgePanelWidth > 0 && body.Height > 0;
@@ -339,7 +339,7 @@ internal sealed partial class OverlayForm : Form
             var labelsWidth = headingWidth - promptWidth - gap;
             var answerWidth = headingWidth - promptWidth - gap;
             var translateWidth = Math.Max(196, labelWidth - detailsWidth - gap);
-            SetIfChanged(body, 0, 0, contentPanel.Width, body.Height);
+            SetIfChanged(body, 0, 0, root.ClientSize.Width, body.Height);
             if (knowledgeVisible)
             {
                 SetIfChanged(_knowledgePanel, 0, 0, _knowledgePanelWidth, body.Height);
@@ -357,7 +357,7 @@ internal sealed partial class OverlayForm : Form
                 SetIfChanged(_knowledgeWidthGrip!, _knowledgePanelWidth + 1, 0, 5, body.Height);
                 SetIfChanged(_knowledgeHeightGrip!, 0, body.Height - 5, _knowledgePanel.Width, 5);
             }
-            SetIfChanged(contentPanel, contentLeft, 0, contentWidth, body.Height);
+            SetIfChanged(contentPanel, contentLeft, 0, body.Width - contentLeft, body.Height);
             SetIfChanged(translationPanel, contentWidth, 0, translationWidth, body.Height);
             int contentGap = 6, section = 24;
             var question = translationVisible ? Math.Min(_questionHeight, Math.Max(52, body.Height - 163)) : Math.Min(_questionHeight, Math.Max(52, body.Height - 118));
@@ -375,10 +375,10 @@ internal sealed partial class OverlayForm : Form
             SetIfChanged(translatedQuestion, 0, 0, translationWidth, translationPanel.Height);
             SetIfChanged(_translationResizeGrip!, contentWidth, question + contentGap + transHeight - 6, translationWidth, 6);
             SetIfChanged(_translationWidthGrip!, translationPanel.Left - 6, question + contentGap, 6, transHeight);
-            SetIfChanged(answerHeading, 0, answerTop + 1, labelsWidth, 24);
-            SetIfChanged(_promptLanguageButton, labelsWidth - languageButtonWidth, answerTop, languageButtonWidth, 26);
-            SetIfChanged(_expandHintButton, labelsWidth + gap, answerTop, 30, 26);
-            SetIfChanged(_technicalModeButton!, labelsWidth + 36, answerTop, 76, 26);
+            SetIfChanged(answerHeading, 0, 1, labelsWidth, 24);
+            SetIfChanged(_promptLanguageButton, labelsWidth - languageButtonWidth, 0, languageButtonWidth, 26);
+            SetIfChanged(_expandHintButton, labelsWidth + gap, 0, 30, 26);
+            SetIfChanged(_technicalModeButton!, labelsWidth + 36, 0, 76, 26);
             SetIfChanged(_answerWidthGrip!, contentWidth - 6, answerTop, 6, answerHeight);
             SetIfChanged(_answerCard, 0, answerTop, answerWidth, answerHeight);
             SetIfChanged(_answerResizeGrip!, 0, answerTop - 4, contentWidth, 7);

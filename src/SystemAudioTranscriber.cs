@@ -157,18 +157,17 @@ internal sealed class SystemAudioTranscriber : IDisposable
         }
         else
         {
-            // Queues any phrase in progress, then completes adding so the worker's loop ends;
-            // cancellation also interrupts the worker's current recognition and its wait on the
-            // queue.
+            // Queues any phrase in progress, then completes adding so the worker's loop ends once
+            // it has transcribed what is queued.
             lock (_captureLock) CloseCurrentSegment(enqueue: true);
             if (!_segments.IsAddingCompleted) _segments.CompleteAdding();
-            _stop?.Cancel();
         }
         if (_worker is not null)
         {
-            // Waits at most 3 seconds; a worker still running after that is left alone.
+            // Waits at most 3 seconds; after that, cancellation interrupts the worker's current
+            // recognition and a worker still running is left alone.
             try { await _worker.WaitAsync(TimeSpan.FromSeconds(3)); }
-            catch (TimeoutException) { }
+            catch (TimeoutException) { _stop?.Cancel(); }
         }
         // The token and task are released only once the worker has finished; a null worker counts
         // as finished.
