@@ -3,11 +3,7 @@
  * folder while holding a named mutex. Each file is written to a .new copy, then moved over the
  * destination, so the final name never holds a half-written file.
  */
-using System;
-using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Threading;
 
 namespace DraneLia.Desktop;
 

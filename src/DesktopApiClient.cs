@@ -8,7 +8,6 @@
  * InsufficientMinutesException and other failures into InvalidOperationException, using the
  * server's error text when it has one.
  */
-using System.IO;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;

@@ -6,7 +6,6 @@
  * repaints and pumps pending messages itself, so new text appears even while long work keeps the
  * UI thread busy.
  */
-using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 
 namespace DraneLia.Desktop;

@@ -8,9 +8,6 @@
  * instead of restarting it.
  */
 using System.Diagnostics;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Windows.Forms;
 
 namespace DraneLia.Desktop;
 

@@ -9,13 +9,7 @@
  * in the same language needs no new request. The settings dialog writes its values back to the
  * form's fields only when closed with Save, then re-registers the hotkey and saves the settings.
  */
-using System;
-using System.Drawing;
-using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace DraneLia.Desktop;
 

@@ -1,19 +1,4 @@
-using NAudio.Wave;
-using System.Drawing.Drawing2D;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Windows.Forms.Layout;
-using System.Threading.Channels;
-using System.Security.Cryptography;
-using System.Drawing;
-using Whisper.net;
-using Whisper.net.Ggml;
-using WaveFormat = NAudio.Wave.WaveFormat;
 
 namespace DraneLia.Desktop;
 

@@ -1,11 +1,3 @@
-using System.Runtime.InteropServices;
-using System.Net.WebSockets;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using NAudio.CoreAudioApi;
-using System.Media;
-
 namespace DraneLia.Desktop;
 
 internal sealed partial class OverlayForm : Form

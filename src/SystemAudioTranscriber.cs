@@ -9,7 +9,6 @@
  * since the previous phrase.
  */
 using System.Collections.Concurrent;
-using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Whisper.net;
 
