@@ -166,7 +166,7 @@ internal static class DesktopApiClient
     {
         using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var reader = new StreamReader(stream);
-        var translation = new StringBuilder();
+        var text = new StringBuilder();
         // ReadLineAsync returns null at the end of the stream, which ends the loop.
         while (await reader.ReadLineAsync(cancellationToken) is { } line)
         {
@@ -186,16 +186,16 @@ internal static class DesktopApiClient
                 // Only a string content counts. Deltas with null or missing content are skipped.
                 var content = choices[0].TryGetProperty("delta", out var delta) && delta.TryGetProperty("content", out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
                 if (string.IsNullOrEmpty(content)) continue;
-                translation.Append(content);
+                text.Append(content);
                 // For example, chunks "Hel" then "lo" produce the callbacks "Hel" and then
                 // "Hello".
-                onPartial(translation.ToString());
+                onPartial(text.ToString());
             }
             catch (JsonException) { }
         }
         // Only the final text is trimmed; the partial texts are passed on untrimmed. An empty
         // result throws, so callers never get an empty translation.
-        var result = translation.ToString().Trim();
+        var result = text.ToString().Trim();
         return result.Length > 0 ? result : throw new InvalidOperationException(emptyMessage);
     }
 

@@ -27,9 +27,7 @@ internal sealed partial class OverlayForm : Form
             return;
         }
 
-        var messageType = message.Type;
-
-        switch (messageType)
+        switch (message.Type)
         {
             case "SYSTEM_AUDIO_STATUS":
                 // Prefers the human-readable message, then the raw status, then a fixed default
@@ -186,14 +184,6 @@ internal sealed partial class OverlayForm : Form
         base.WndProc(ref message);
     }
 
-    protected override CreateParams CreateParams
-    {
-        get
-        {
-            return base.CreateParams;
-        }
-    }
-
     /// <summary>
     /// Converts a hit-test code into the edges that it moves. Any code that is not a border or
     /// corner returns false.
@@ -339,8 +329,7 @@ internal sealed partial class OverlayForm : Form
     /// </summary>
     private async Task ConnectAccountAsync(Button accountButton)
     {
-        var token = DesktopApiClient.ReadToken();
-        if (!string.IsNullOrEmpty(token))
+        if (!string.IsNullOrEmpty(DesktopApiClient.ReadToken()))
         {
             await ShowAccountAsync();
             return;
@@ -696,8 +685,7 @@ internal sealed partial class OverlayForm : Form
                 // Copying the code into a local inside the loop gives each item's handler its own
                 // value.
                 var code = language.Code;
-                var name = language.Name;
-                menu.Items.Add((getLanguage() == code ? "✓  " : "    ") + name).Click += (_, _) =>
+                menu.Items.Add((getLanguage() == code ? "✓  " : "    ") + language.Name).Click += (_, _) =>
                 {
                     setLanguage(code);
                     UpdateQuickLanguageButtons();
@@ -956,8 +944,7 @@ internal sealed partial class OverlayForm : Form
             }
             else
             {
-                var balanceText = FormatBalance(balance);
-                UpdateHeaderAccountSummary(balanceText);
+                UpdateHeaderAccountSummary(FormatBalance(balance));
             }
         }
         catch

@@ -268,7 +268,7 @@ internal sealed partial class OverlayForm : Form
         public override Color SeparatorLight => Surface;
     }
 
-    private sealed partial class LayoutControls
+    private sealed class LayoutControls
     {
         public Button connectButton;
         public Button closeButton;

@@ -125,7 +125,7 @@ internal sealed partial class OverlayForm
     private static bool ShouldMergeTranscript(
         string current,
         long? speechGapMs,
-        long maximumGapMs = 1800,
+        long maximumGapMs = TranscriptMergeGapMs,
         bool allowQuestionContinuation = false)
     {
         if (string.IsNullOrWhiteSpace(current) || speechGapMs is null || speechGapMs < 0 || speechGapMs > maximumGapMs)
@@ -590,8 +590,8 @@ internal sealed partial class OverlayForm
         // exists, and the status line is updated from the returned result.
         if (captureProtectionChanged && IsHandleCreated)
         {
-            // 0x11 = WDA_EXCLUDEFROMCAPTURE, 0 = WDA_NONE
-            _captureProtectionEnabled = SetWindowDisplayAffinity(Handle, _hideFromCapture ? 0x11u : 0u);
+            // 0 = WDA_NONE
+            _captureProtectionEnabled = SetWindowDisplayAffinity(Handle, _hideFromCapture ? WdaExcludeFromCapture : 0u);
             _protectionStatus.Text = _hideFromCapture
                 ? _captureProtectionEnabled
                     ? Ui("◉  Окно исключено из системного захвата")
@@ -755,8 +755,8 @@ internal sealed partial class OverlayForm
             ShowInTaskbar = true,
             KeyPreview = true
         };
-        var title_bar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.FromArgb(20, 29, 45) };
-        var title_label = new Label
+        var titleBar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.FromArgb(20, 29, 45) };
+        var titleLabel = new Label
         {
             Text = title,
             AutoSize = true,
@@ -772,11 +772,11 @@ internal sealed partial class OverlayForm
             dialog.DialogResult = DialogResult.Cancel;
             dialog.Close();
         };
-        title_bar.Controls.Add(title_label);
-        title_bar.Controls.Add(close);
-        title_bar.MouseDown += DragDialog;
-        title_label.MouseDown += DragDialog;
-        dialog.Controls.Add(title_bar);
+        titleBar.Controls.Add(titleLabel);
+        titleBar.Controls.Add(close);
+        titleBar.MouseDown += DragDialog;
+        titleLabel.MouseDown += DragDialog;
+        dialog.Controls.Add(titleBar);
         // This call covers only the title bar; callers run ApplyUiLanguage again after adding
         // their own controls.
         ApplyUiLanguage(dialog);

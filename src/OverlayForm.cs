@@ -67,7 +67,6 @@ internal sealed partial class OverlayForm : Form
         var settingsButton = CreateHeaderButton("⚙", 36);
         settingsButton.BackColor = Color.FromArgb(13, 18, 30);
         settingsButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(20, 29, 45);
-        settingsButton.BackColor = Color.FromArgb(13, 18, 30);
         settingsButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         settingsButton.Location = new Point(header.Width - 120, 1);
         settingsButton.Click += (_, _) => ShowSettings();
@@ -168,8 +167,7 @@ internal sealed partial class OverlayForm : Form
         var contentPanel = new Panel { BackColor = Color.Transparent }; body.Controls.Add(contentPanel);
         _knowledgePanel = new Panel { BackColor = Color.FromArgb(17, 24, 37), Padding = new Padding(8), Visible = false };
         _knowledgeHeading = new Label { Text = "База ответов", Dock = DockStyle.Top, Height = 30, ForeColor = Color.FromArgb(88, 218, 226), Font = new Font("Segoe UI Semibold", 9f), AutoEllipsis = true };
-        var knowledgeList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.FromArgb(17, 24, 37), Padding = new Padding(3) };
-        _knowledgeList = knowledgeList;
+        _knowledgeList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.FromArgb(17, 24, 37), Padding = new Padding(3) };
         _knowledgePanel.Controls.Add(_knowledgeList);
         _knowledgePanel.Controls.Add(_knowledgeHeading);
         _knowledgeList.SizeChanged += (_, _) => { foreach (Control child in _knowledgeList.Controls) child.Width = Math.Max(150, _knowledgeList.ClientSize.Width - 20); };
@@ -189,8 +187,8 @@ internal sealed partial class OverlayForm : Form
         _questionHistoryButton.AccessibleName = Ui("История фраз");
         _questionHistoryButton.Click += (_, _) => ShowQuestionHistory();
         contentPanel.Controls.Add(_questionHistoryButton);
-        var question = new RichTextBox { Text = "Когда начнётся звонок, здесь появится вопрос собеседника.", ForeColor = Color.FromArgb(235, 240, 248), BackColor = Color.FromArgb(13, 18, 30), Font = new Font("Segoe UI Semibold", 13.0f), BorderStyle = BorderStyle.None, ReadOnly = true, DetectUrls = false, ScrollBars = RichTextBoxScrollBars.Vertical, WordWrap = true, TabStop = false, Margin = Padding.Empty };
-        _question = question; contentPanel.Controls.Add(_question);
+        _question = new RichTextBox { Text = "Когда начнётся звонок, здесь появится вопрос собеседника.", ForeColor = Color.FromArgb(235, 240, 248), BackColor = Color.FromArgb(13, 18, 30), Font = new Font("Segoe UI Semibold", 13.0f), BorderStyle = BorderStyle.None, ReadOnly = true, DetectUrls = false, ScrollBars = RichTextBoxScrollBars.Vertical, WordWrap = true, TabStop = false, Margin = Padding.Empty };
+        contentPanel.Controls.Add(_question);
         _questionResizeGrip = new Panel { Height = 6, Cursor = Cursors.SizeNS, BackColor = Color.FromArgb(31, 47, 63) };
         contentPanel.Controls.Add(_questionResizeGrip);
         _resizeGrips.Add(_questionResizeGrip);
@@ -300,8 +298,8 @@ internal sealed partial class OverlayForm : Form
         focusHintButton.AccessibleName = Ui("Развернуть только подсказку");
         focusHintButton.Click += (_, _) => ToggleHintFocusMode();
         _answerCard.Controls.Add(focusHintButton);
-        var answer = new RichTextBox { Text = "Подсказки из поддерживаемого видеозвонка появятся здесь.", BorderStyle = BorderStyle.None, ReadOnly = true, DetectUrls = false, BackColor = Color.FromArgb(17, 29, 42), ForeColor = Color.FromArgb(225, 232, 243), Font = new Font("Segoe UI", 10.5f), ScrollBars = RichTextBoxScrollBars.Vertical, WordWrap = true, TabStop = false };
-        _answer = answer; _answerCard.Controls.Add(_answer);
+        _answer = new RichTextBox { Text = "Подсказки из поддерживаемого видеозвонка появятся здесь.", BorderStyle = BorderStyle.None, ReadOnly = true, DetectUrls = false, BackColor = Color.FromArgb(17, 29, 42), ForeColor = Color.FromArgb(225, 232, 243), Font = new Font("Segoe UI", 10.5f), ScrollBars = RichTextBoxScrollBars.Vertical, WordWrap = true, TabStop = false };
+        _answerCard.Controls.Add(_answer);
 
         var footer = new Panel { Height = 42, BackColor = Color.Transparent }; root.Controls.Add(footer);
         _layoutSections = () =>
